@@ -133,7 +133,7 @@ public static class ModelDescriptionParser
                 Type: type,
                 Description: desc,
                 Unit: unit,
-                DefaultStart: start));
+                Start: start));
         }
 
         return output;

@@ -44,8 +44,8 @@ public sealed class SignalTable
         lock (_lock)
         {
             _byVr.Clear();
-            var inputs = new List<(uint, FmiType)>();
-            var outputs = new List<(uint, FmiType)>();
+            var inputs = new List<(uint Vr, FmiType Type)>();
+            var outputs = new List<(uint Vr, FmiType Type)>();
 
             foreach (var v in variables)
             {
