@@ -2,6 +2,7 @@ using System.IO.Compression;
 using RalmeLix.Core.Enums;
 using RalmeLix.Engine.Session;
 using RalmeLix.Fmi.Fmi2;
+using RalmeLix.Opc;
 using Serilog.Core;
 
 namespace RalmeLix.Tests;
@@ -11,7 +12,7 @@ public class SessionTests
 {
     internal static string TankFmu => Path.Combine(AppContext.BaseDirectory, "Tank.fmu");
 
-    internal static SessionService NewSession() => new(new NativeFmuLoader(), null!, Logger.None);
+    internal static SessionService NewSession() => new(new NativeFmuLoader(), new OpcEndpointFactory(Logger.None), Logger.None);
 
     internal static void WaitFor(Func<bool> condition)
     {

@@ -300,7 +300,7 @@ public sealed class OpcUaBrowser : IOpcBrowser, IAsyncDisposable
             NodeId: nodeIdString,
             DisplayName: displayName,
             BrowseName: browseName,
-            IsFolder: isFolder,
+            HasChildren: isFolder,
             IsVariable: isVariable);
     }
 

@@ -126,7 +126,7 @@ namespace RalmeLix.Opc.Client
         /// <summary>
         /// The steps run in order: Starting, mapping snapshot, configuration and certificate,
         /// endpoint selection, session, subscription, validation, Running. Any exception sets
-        /// Failed, records the message and is rethrown to the caller.
+        /// Faulted, records the message and is rethrown to the caller.
         /// </summary>
         public async Task StartAsync(IReadOnlyList<SignalMapping> signals, CancellationToken ct)
         {
@@ -135,7 +135,7 @@ namespace RalmeLix.Opc.Client
             try
             {
                 // This throw is caught by the handler below like any other failure, so a missing
-                // endpoint also ends in the Failed state.
+                // endpoint also ends in the Faulted state.
                 if (string.IsNullOrWhiteSpace(_options.ClientEndpoint))
                     throw new InvalidOperationException(
                         "Client mode requires OpcEndpointOptions.ClientEndpoint.");
@@ -214,7 +214,7 @@ namespace RalmeLix.Opc.Client
             {
                 _lastError = ex.Message;
                 _log.Error(ex, "Failed to connect OPC UA client to {Endpoint}.", _options.ClientEndpoint);
-                SetState(OpcConnectionState.Failed);
+                SetState(OpcConnectionState.Faulted);
                 throw;
             }
         }
@@ -370,7 +370,7 @@ namespace RalmeLix.Opc.Client
 
         /// <summary>
         /// A bad status marks Reconnecting and counts it. A good status changes state only when it
-        /// was Reconnecting, so Starting, Failed or Stopped are not overridden. No reconnect call
+        /// was Reconnecting, so Starting, Faulted or Stopped are not overridden. No reconnect call
         /// is made here.
         /// </summary>
         private void OnKeepAlive(ISession session, KeepAliveEventArgs e)

@@ -19,7 +19,7 @@ public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
     private readonly OpcEndpointOptions _options;
     private readonly ILogger _log;
 
-    private OpcConnectionState _state = OpcConnectionState.Disconnected;
+    private OpcConnectionState _state = OpcConnectionState.Stopped;
     private ApplicationInstance? _application;
     private HvpServer? _server;
     private HvpNodeManager? _nodeManager;
@@ -65,7 +65,7 @@ public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
 
     public async Task StartAsync(IReadOnlyList<SignalMapping> signals, CancellationToken ct)
     {
-        SetState(OpcConnectionState.Connecting);
+        SetState(OpcConnectionState.Starting);
         try
         {
             var exposed = signals.Where(s => s.Exposed).ToList();
@@ -100,7 +100,7 @@ public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
             _log.Information("OPC UA server started at {Endpoint} (namespace {Ns}, {Count} node(s)).",
                 _options.ServerEndpoint, _options.NamespaceUri, _exposedNodeCount);
 
-            SetState(OpcConnectionState.Connected);
+            SetState(OpcConnectionState.Running);
         }
         catch (Exception ex)
         {
@@ -140,7 +140,7 @@ public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
             _server = null;
             _nodeManager = null;
             _application = null;
-            SetState(OpcConnectionState.Disconnected);
+            SetState(OpcConnectionState.Stopped);
             _log.Information("OPC UA server stopped.");
         }
         return Task.CompletedTask;
