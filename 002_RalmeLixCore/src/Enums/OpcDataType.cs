@@ -19,5 +19,7 @@ public enum OpcDataType
     UInt64,
     Float,
     Double,
-    String
+    String,
+    /// <summary>Not a choice: the signal grid leaves it out of its list.</summary>
+    Unknown
 }
