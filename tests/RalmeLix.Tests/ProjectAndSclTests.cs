@@ -1,4 +1,5 @@
 using RalmeLix.Core.Enums;
+using RalmeLix.Engine.Logging;
 using RalmeLix.Engine.Persistence;
 using RalmeLix.Engine.Scl;
 using RalmeLix.Engine.Session;
@@ -7,7 +8,8 @@ using Serilog.Core;
 
 namespace RalmeLix.Tests;
 
-/// <summary>J9 (projects and settings) and J10 (SCL data blocks).</summary>
+/// <summary>J9 (projects and settings), J10 (SCL data blocks) and J15 (logging); the per-user folder is
+/// pointed at a temporary one, so the tests that use it share this class.</summary>
 public class ProjectAndSclTests
 {
     private static List<Core.Models.SignalMapping> DefaultSignals() => SessionService.BuildDefaultSignals(
@@ -66,6 +68,32 @@ public class ProjectAndSclTests
         Assert.Equal(["/P/5.HVP", "/p/11.hvp", "/p/10.hvp"], settings.RecentProjects.Take(3));
         Assert.DoesNotContain("/p/5.hvp", settings.RecentProjects);
         Assert.Equal("/P/5.HVP", settings.LastProjectPath);
+    }
+
+    [Fact]
+    public void Logger_feeds_the_ui_sink_and_the_daily_file_above_its_level()
+    {
+        var home = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        var sink = new UiLogSink(capacity: 2);
+        var entries = new List<UiLogEntry>();
+        sink.EntryEmitted += (_, e) => entries.Add(e);
+
+        using (var log = LoggingSetup.CreateLogger("warning", sink))
+        {
+            log.Information("hidden");
+            log.Warning("first {N}", 1);
+            log.Error("second");
+            log.Error("third");
+        }
+
+        Assert.Equal(["first 1", "second", "third"], entries.Select(e => e.Message));
+        Assert.Equal(["second", "third"], sink.Snapshot().Select(e => e.Message));
+        var file = Path.Combine(home, "RalmeLix", "logs", $"ralmelix-{DateTime.Now:yyyyMMdd}.log");
+        var text = File.ReadAllText(file);
+        Assert.Contains("[WRN] first 1", text);
+        Assert.DoesNotContain("hidden", text);
+        Assert.Equal(Serilog.Events.LogEventLevel.Information, LoggingSetup.ParseLevel("loud"));
     }
 
     [Fact]
