@@ -27,9 +27,10 @@ public class OpcTests
         using var client = SessionTests.NewSession();
         client.LoadFmu(SessionTests.TankFmu);
         var signals = client.Signals.ToList();
-        foreach (var s in signals) s.Exposed = s.Name is "inflow" or "level";
+        foreach (var s in signals) s.Exposed = s.Name is "inflow" or "level" or "stepCount";
         signals.Single(s => s.Name == "inflow").RemoteNodeId = "ns=2;i=5";  // the server's stepCount
         signals.Single(s => s.Name == "level").RemoteNodeId = "ns=2;i=0";   // the server's inflow
+        signals.Single(s => s.Name == "stepCount").RemoteNodeId = "ns=2;i=6"; // the server's overflow, read-only
         client.SetSignals(signals);
         client.SpeedFactor = 10;
         client.StartSimulation(0, resume: false);
@@ -44,14 +45,17 @@ public class OpcTests
         Assert.Equal((OpcRole.Server, 7, 1), (serverDiag.Role, serverDiag.ExposedNodeCount, serverDiag.ConnectedClientCount));
         Assert.Equal(["RalmeLix"], serverDiag.ConnectedClients);
         var clientDiag = client.GetOpcDiagnostics()!;
-        Assert.Equal((OpcConnectionState.Running, 1, url), (clientDiag.State, clientDiag.MonitoredItemCount, clientDiag.Endpoint));
+        Assert.Equal((OpcConnectionState.Running, 1, url, "BadNotWritable"),
+            (clientDiag.State, clientDiag.MonitoredItemCount, clientDiag.Endpoint, clientDiag.LastError));
         Assert.True(client.Statistics.OpcReadCount > 0 && client.Statistics.OpcWriteCount > 0);
 
-        client.StopOpc();
-        Assert.Equal(0, server.GetOpcDiagnostics()!.ConnectedClientCount);
+        // Once the server is gone the client's keep-alive turns bad.
         server.StopOpc();
-        Assert.False(server.IsOpcRunning || client.IsOpcRunning);
         Assert.Equal(OpcConnectionState.Stopped, server.OpcState);
+        SessionTests.WaitFor(() => client.OpcState == OpcConnectionState.Reconnecting);
+        Assert.True(client.GetOpcDiagnostics()!.ReconnectCount > 0);
+        client.StopOpc();
+        Assert.False(server.IsOpcRunning || client.IsOpcRunning);
     }
 
     [Fact]
