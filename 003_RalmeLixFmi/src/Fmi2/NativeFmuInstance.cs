@@ -96,7 +96,8 @@ public sealed unsafe class NativeFmuInstance : IFmuInstance
     public void Instantiate()
     {
         if (_component != IntPtr.Zero) return;
-        _callbacks = Marshal.AllocHGlobal(5 * IntPtr.Size);
+        // Kept from an earlier attempt whose fmi2Instantiate returned no instance.
+        if (_callbacks == IntPtr.Zero) _callbacks = Marshal.AllocHGlobal(5 * IntPtr.Size);
         var slots = (IntPtr*)_callbacks;
         slots[0] = (IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, int, IntPtr, IntPtr, void>)&OnLog;
         slots[1] = (IntPtr)(delegate* unmanaged[Cdecl]<nuint, nuint, IntPtr>)&Allocate;
