@@ -44,10 +44,9 @@ public static class SignalTableIo
         foreach (var s in signals)
         {
             var fields = Fields(s);
-            for (var c = 0; c < fields.Length; c++) sheet.Cell(row, c + 1).Value = fields[c];
             // Numbers and flags are stored as such, so a spreadsheet shows them as values.
-            sheet.Cell(row, 1).Value = s.ValueReference;
-            sheet.Cell(row, 6).Value = s.Exposed;
+            for (var c = 0; c < fields.Length; c++)
+                sheet.Cell(row, c + 1).Value = c switch { 0 => s.ValueReference, 5 => s.Exposed, _ => fields[c] };
             row++;
         }
         workbook.SaveAs(path);
