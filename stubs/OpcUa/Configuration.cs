@@ -65,8 +65,10 @@ namespace Opc.Ua
 #pragma warning restore CS0067
     }
 
-    public sealed class CertificateValidationEventArgs : EventArgs
+    public sealed class CertificateValidationEventArgs(ServiceResult error) : EventArgs
     {
+        /// <summary>Why the certificate failed the check, e.g. BadCertificateUntrusted.</summary>
+        public ServiceResult Error { get; } = error;
         public bool Accept { get; set; }
     }
 

@@ -119,6 +119,7 @@ public static class StatusCodes
 {
     public const uint Good = 0;
     public const uint BadServerNotConnected = 0x800D0000;
+    public const uint BadCertificateUntrusted = 0x801A0000;
     public const uint BadSessionClosed = 0x80260000;
     public const uint BadNodeIdInvalid = 0x80330000;
     public const uint BadNodeIdUnknown = 0x80340000;

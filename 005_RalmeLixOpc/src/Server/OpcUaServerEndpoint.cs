@@ -73,8 +73,11 @@ public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
             var config = BuildConfiguration();
             await config.Validate(ApplicationType.Server).ConfigureAwait(false);
 
-            // Local, no-security endpoint for the POC: accept any client certificate silently.
-            config.CertificateValidator.CertificateValidation += (_, e) => e.Accept = true;
+            // Local, no-security endpoint for the POC: a client certificate that is only untrusted is
+            // accepted as the configuration allows; an invalid one (expired, bad signature) is not.
+            config.CertificateValidator.CertificateValidation += (_, e) =>
+                e.Accept = config.SecurityConfiguration?.AutoAcceptUntrustedCertificates == true
+                           && e.Error.StatusCode.Code == StatusCodes.BadCertificateUntrusted;
 
             _application = new ApplicationInstance
             {
