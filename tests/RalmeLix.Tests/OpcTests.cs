@@ -1,6 +1,9 @@
 using RalmeLix.Core.Enums;
 using RalmeLix.Core.Models;
+using RalmeLix.Core.Ports;
 using RalmeLix.Engine.Logging;
+using RalmeLix.Engine.Session;
+using RalmeLix.Fmi.Fmi2;
 using RalmeLix.Opc.Client;
 using RalmeLix.Opc.Mapping;
 using Serilog;
@@ -27,10 +30,11 @@ public class OpcTests
         using var client = SessionTests.NewSession();
         client.LoadFmu(SessionTests.TankFmu);
         var signals = client.Signals.ToList();
-        foreach (var s in signals) s.Exposed = s.Name is "inflow" or "level" or "stepCount";
+        foreach (var s in signals) s.Exposed = s.Name is "inflow" or "level" or "stepCount" or "overflow";
         signals.Single(s => s.Name == "inflow").RemoteNodeId = "ns=2;i=5";  // the server's stepCount
         signals.Single(s => s.Name == "level").RemoteNodeId = "ns=2;i=0";   // the server's inflow
         signals.Single(s => s.Name == "stepCount").RemoteNodeId = "ns=2;i=6"; // the server's overflow, read-only
+        signals.Single(s => s.Name == "overflow").RemoteNodeId = "ns=2;overflow"; // malformed: skipped, the rest goes on
         client.SetSignals(signals);
         client.SpeedFactor = 10;
         client.StartSimulation(0, resume: false);
@@ -56,6 +60,37 @@ public class OpcTests
         Assert.True(client.GetOpcDiagnostics()!.ReconnectCount > 0);
         client.StopOpc();
         Assert.False(server.IsOpcRunning || client.IsOpcRunning);
+    }
+
+    [Fact]
+    public async Task Exchange_goes_on_after_an_endpoint_call_throws_once()
+    {
+        var endpoint = new ThrowOnceEndpoint();
+        using var session = new SessionService(new NativeFmuLoader(), endpoint, Logger.None);
+        session.LoadFmu(SessionTests.TankFmu);
+        await session.StartOpcAsync(new OpcEndpointOptions { PublishingIntervalMs = 20 });
+
+        SessionTests.WaitFor(() => endpoint.Publishes >= 3);
+        Assert.True(session.IsOpcRunning);
+    }
+
+    /// <summary>An endpoint whose first publish throws.</summary>
+    private sealed class ThrowOnceEndpoint : IOpcEndpoint, IOpcEndpointFactory
+    {
+        public int Publishes;
+        public OpcRole Role => OpcRole.Server;
+        public OpcConnectionState State => OpcConnectionState.Running;
+        public event EventHandler<OpcConnectionState>? StateChanged { add { } remove { } }
+        public IOpcEndpoint Create(OpcEndpointOptions options) => this;
+        public Task StartAsync(IReadOnlyList<SignalMapping> signals, CancellationToken ct) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken ct) => Task.CompletedTask;
+        public void PublishOutputs(IReadOnlyList<SignalValue> outputs)
+        {
+            if (Interlocked.Increment(ref Publishes) == 1) throw new InvalidOperationException("publish failed once");
+        }
+        public void ReadInputs(IList<SignalValue> inputs) { }
+        public OpcDiagnostics GetDiagnostics() => new();
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     [Fact]

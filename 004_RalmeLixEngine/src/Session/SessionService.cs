@@ -250,6 +250,7 @@ public sealed class SessionService : IAsyncDisposable, IDisposable
         {
             var outBuffer = outputs.Select(s => new SignalValue(s.ValueReference, s.FmiType, null)).ToList();
             var inBuffer = inputs.Select(s => new SignalValue(s.ValueReference, s.FmiType, null)).ToList();
+            var failing = false;
             using var timer = new PeriodicTimer(period);
             try
             {
@@ -260,22 +261,33 @@ public sealed class SessionService : IAsyncDisposable, IDisposable
                     var opc = _opc;
                     if (opc is null) continue;
 
-                    if (outBuffer.Count > 0)
+                    // A tick whose endpoint call throws is logged once per run of failures, and the
+                    // next tick tries again.
+                    try
                     {
-                        foreach (var sv in outBuffer)
-                            sv.Value = _table.Get(sv.ValueReference);
-                        opc.PublishOutputs(outBuffer);
-                        _stats.OpcWriteCount++;
-                    }
+                        if (outBuffer.Count > 0)
+                        {
+                            foreach (var sv in outBuffer)
+                                sv.Value = _table.Get(sv.ValueReference);
+                            opc.PublishOutputs(outBuffer);
+                            _stats.OpcWriteCount++;
+                        }
 
-                    if (inBuffer.Count > 0)
+                        if (inBuffer.Count > 0)
+                        {
+                            opc.ReadInputs(inBuffer);
+                            // Inputs the endpoint left null keep their previous table value; the
+                            // counters count ticks, not signals.
+                            foreach (var sv in inBuffer)
+                                if (sv.Value is not null) _table.Set(sv.ValueReference, sv.Value);
+                            _stats.OpcReadCount++;
+                        }
+                        failing = false;
+                    }
+                    catch (Exception ex)
                     {
-                        opc.ReadInputs(inBuffer);
-                        // Inputs the endpoint left null keep their previous table value; the
-                        // counters count ticks, not signals.
-                        foreach (var sv in inBuffer)
-                            if (sv.Value is not null) _table.Set(sv.ValueReference, sv.Value);
-                        _stats.OpcReadCount++;
+                        if (!failing) _log.Error(ex, "OPC exchange tick failed");
+                        failing = true;
                     }
                 }
             }

@@ -78,7 +78,7 @@ namespace RalmeLix.Opc.Client
         /// Only exposed Input-causality signals, used for the subscription and for validation.
         /// </summary>
         private List<SignalMapping> _inputs = new();
-        // Outputs already warned about (no NodeId) / that keep failing to write — one log per transition.
+        // Outputs already warned about (no or an invalid NodeId) / that keep failing to write — one log per transition.
         private readonly HashSet<uint> _warnedMissingNode = new();
         /// <summary>
         /// Keyed by the NodeId string. An entry is added on the first bad write and removed on the
@@ -125,8 +125,8 @@ namespace RalmeLix.Opc.Client
 
         /// <summary>
         /// The steps run in order: Starting, mapping snapshot, configuration and certificate,
-        /// endpoint selection, session, subscription, validation, Running. Any exception sets
-        /// Faulted, records the message and is rethrown to the caller.
+        /// endpoint selection, session, subscription, validation, Running. Any exception closes
+        /// what was opened, sets Faulted, records the message and is rethrown to the caller.
         /// </summary>
         public async Task StartAsync(IReadOnlyList<SignalMapping> signals, CancellationToken ct)
         {
@@ -214,6 +214,8 @@ namespace RalmeLix.Opc.Client
             {
                 _lastError = ex.Message;
                 _log.Error(ex, "Failed to connect OPC UA client to {Endpoint}.", _options.ClientEndpoint);
+                // A session opened before the failure is closed and its keep-alive handler detached.
+                Cleanup();
                 SetState(OpcConnectionState.Faulted);
                 throw;
             }
@@ -264,7 +266,7 @@ namespace RalmeLix.Opc.Client
                 // QueueSize 1 with DiscardOldest keeps only the newest sample. Handle carries the
                 // mapping so the callback can find the value reference without a lookup. A
                 // malformed RemoteNodeId makes NodeId.Parse throw here, which fails the whole
-                // start.
+                // start and closes the session again.
                 var item = new MonitoredItem(subscription.DefaultItem)
                 {
                     DisplayName = mapping.Name,
@@ -418,13 +420,26 @@ namespace RalmeLix.Opc.Client
                     continue;
                 }
 
+                // A malformed node id is logged once and skipped, like a missing one, so the other
+                // outputs are still written.
+                NodeId nodeId;
+                try { nodeId = NodeId.Parse(mapping.RemoteNodeId); }
+                catch (Exception ex)
+                {
+                    lock (_signalGate)
+                        if (_warnedMissingNode.Add(mapping.ValueReference))
+                            _log.Warning(ex, "Output signal {Name} (vr {Vr}) has an invalid RemoteNodeId {NodeId}; not written.",
+                                mapping.Name, mapping.ValueReference, mapping.RemoteNodeId);
+                    continue;
+                }
+
                 var opcValue = Mapping.OpcTypeConverter.ToOpcValue(
                     sv.Value, mapping.FmiType, mapping.OpcType, _log);
                 // One WriteValue per mapped output; all of them go to the server in a single Write
                 // call.
                 nodesToWrite.Add(new WriteValue
                 {
-                    NodeId = NodeId.Parse(mapping.RemoteNodeId),
+                    NodeId = nodeId,
                     AttributeId = Attributes.Value,
                     Value = new DataValue(new Variant(opcValue))
                 });
