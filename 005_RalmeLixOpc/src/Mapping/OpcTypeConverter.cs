@@ -251,22 +251,25 @@ public static class OpcTypeConverter
         return (uint)r;
     }
 
+    // long.MaxValue as a double rounds up to 2^63, which no long holds: from there on the limit is
+    // returned directly.
     private static long ClampToInt64(double d, ILogger log)
     {
-        if (d < long.MinValue || d > long.MaxValue)
+        if (d < long.MinValue || d >= long.MaxValue)
         {
             WarnClamp(log, d, nameof(Int64));
-            d = Math.Clamp(d, long.MinValue, long.MaxValue);
+            return d < 0 ? long.MinValue : long.MaxValue;
         }
         return (long)Math.Round(d);
     }
 
+    // ulong.MaxValue as a double rounds up to 2^64, so the same holds here.
     private static ulong ClampToUInt64(double d, ILogger log)
     {
-        if (d < 0 || d > ulong.MaxValue)
+        if (d < 0 || d >= ulong.MaxValue)
         {
             WarnClamp(log, d, nameof(UInt64));
-            d = Math.Clamp(d, 0, ulong.MaxValue);
+            return d < 0 ? 0 : ulong.MaxValue;
         }
         return (ulong)Math.Round(d);
     }
