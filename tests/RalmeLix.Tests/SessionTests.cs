@@ -86,6 +86,23 @@ public class SessionTests
     }
 
     [Fact]
+    public void Lowering_the_speed_while_running_paces_from_the_current_step()
+    {
+        using var session = NewSession();
+        session.LoadFmu(TankFmu);
+        session.SpeedFactor = 100;
+        var stats = session.Statistics;
+        session.StartSimulation(0, resume: false);
+        WaitFor(() => stats.SimTime >= 30);
+
+        // At 1x the loop steps on at once rather than waiting until wall time reaches the 30 s run.
+        session.SpeedFactor = 1;
+        var steps = stats.StepCount;
+        WaitFor(() => stats.StepCount >= steps + 20);
+        session.PauseSimulation();
+    }
+
+    [Fact]
     public void Load_and_start_fail_on_bad_input()
     {
         using var session = NewSession();

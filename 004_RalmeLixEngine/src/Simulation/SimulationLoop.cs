@@ -114,6 +114,7 @@ public sealed class SimulationLoop : IDisposable
         // Resume the loop does not catch up on time spent paused; the step count continues from
         // the statistics.
         var anchorSim = _simTime;
+        var anchorSpeed = SpeedFactor;
         var stepCount = _stats.StepCount;
         var sw = Stopwatch.StartNew();
         var rateAnchor = sw.Elapsed;
@@ -148,7 +149,7 @@ public sealed class SimulationLoop : IDisposable
                     rateAnchor = sw.Elapsed;
                 }
 
-                AlignToWallClock(anchorSim, sw, ct);
+                AlignToWallClock(ref anchorSim, ref anchorSpeed, sw, ct);
             }
         }
         catch (OperationCanceledException)
@@ -203,13 +204,18 @@ public sealed class SimulationLoop : IDisposable
 
     // Sleeps in short slices until wall-clock catches up with the simulated timeline scaled by the
     // speed factor.
-    private void AlignToWallClock(double anchorSim, Stopwatch sw, CancellationToken ct)
+    private void AlignToWallClock(ref double anchorSim, ref double anchorSpeed, Stopwatch sw, CancellationToken ct)
     {
-        // The current speed scales the whole simulated span since the anchor. At speed 2 with dt
-        // 0.01 s, 100 steps give a target of 0.5 s of wall time. Going from 1x to 2x after 10 s
-        // rescales the span already run, so there is no wait until simulated time reaches twice
-        // the elapsed wall time.
+        // The speed scales the simulated span since the anchor. At speed 2 with dt 0.01 s, 100 steps
+        // give a target of 0.5 s of wall time. A new speed moves the anchor so that the current step
+        // lands on the current wall time: only later steps are paced at it, and the span already
+        // run neither stalls nor hurries the loop.
         var speed = SpeedFactor;
+        if (speed != anchorSpeed)
+        {
+            anchorSim = _simTime - sw.Elapsed.TotalSeconds * speed;
+            anchorSpeed = speed;
+        }
         var targetSeconds = (_simTime - anchorSim) / speed;
         while (_running && !ct.IsCancellationRequested)
         {
