@@ -60,9 +60,14 @@ public partial class MainViewModel : ObservableObject
     private string? _currentProjectPath;
     /// <summary>
     /// Path of the loaded model, written into the project by BuildProjectFile only when HasFmu is
-    /// true.
+    /// true and no opened project is still without its model.
     /// </summary>
     private string _fmuPath = "";
+    /// <summary>
+    /// The opened project while its model file is missing or failed to load; BuildProjectFile keeps
+    /// its stored model path and signals until a model is loaded, so auto-save does not lose them.
+    /// </summary>
+    private ProjectFile? _projectWithoutModel;
 
     public MainViewModel(
         SessionService session,
@@ -376,14 +381,15 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The invariant culture is tried first, so text both cultures accept takes its invariant
-    /// meaning; the current culture is only a fallback. Zero, negatives and unparsable text leave
+    /// The invariant culture is tried first, without group separators, so text both cultures accept
+    /// takes its invariant meaning while a decimal comma such as "0,05" falls through to the current
+    /// culture; the current culture is only a fallback. Zero, negatives and unparsable text leave
     /// StepSize unchanged, e.g. "0" or "abc" keep the previous 0.01, while "0.05" sets 0.05 and so
     /// triggers OnStepSizeChanged.
     /// </summary>
     partial void OnStepSizeTextChanged(string value)
     {
-        if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed)
+        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)
             || double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out parsed))
         {
             if (parsed > 0)
@@ -409,7 +415,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     partial void OnSpeedFactorTextChanged(string value)
     {
-        if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed)
+        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)
             || double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out parsed))
         {
             if (parsed > 0)
@@ -495,6 +501,7 @@ public partial class MainViewModel : ObservableObject
         {
             var meta = _session.LoadFmu(path, ExposeParameters);
             _fmuPath = path;
+            _projectWithoutModel = null;
             PopulateFmuInfo(meta);
             RebuildSignalRows();
             // HasFmu is set after the rows are built, so the command guards it raises see a
@@ -524,11 +531,20 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        _currentProjectPath = path;
-        var file = new ProjectFile { Name = Path.GetFileNameWithoutExtension(path) };
-        _projectStore.Save(path, file);
-        RegisterRecent(path);
-        StatusText = file.Name;
+        try
+        {
+            var file = new ProjectFile { Name = Path.GetFileNameWithoutExtension(path) };
+            _projectStore.Save(path, file);
+            _currentProjectPath = path;
+            _projectWithoutModel = null;
+            RegisterRecent(path);
+            StatusText = file.Name;
+        }
+        catch (Exception ex)
+        {
+            _log.Error(ex, "New project failed");
+            _dialogs.Info(ex.Message, Resources.Strings.NewProject);
+        }
     }
 
     [RelayCommand]
@@ -1007,6 +1023,7 @@ public partial class MainViewModel : ObservableObject
             _suppressSave = true;
             var file = _projectStore.Load(path);
             _currentProjectPath = path;
+            _projectWithoutModel = string.IsNullOrEmpty(file.FmuPath) ? null : file;
 
             SelectedOpcRole = string.Equals(file.Opc.Role, "Client", StringComparison.OrdinalIgnoreCase) ? OpcRole.Client : OpcRole.Server;
             ServerEndpoint = file.Opc.ServerEndpoint;
@@ -1020,7 +1037,8 @@ public partial class MainViewModel : ObservableObject
             SpeedFactorText = SpeedFactor.ToString(CultureInfo.InvariantCulture);
 
             // A project whose model file is missing still loads its settings and is registered as
-            // recent, but the previous model state stays in place.
+            // recent, but the previous model state stays in place; the project keeps its own model
+            // path and signals on save.
             if (!string.IsNullOrEmpty(file.FmuPath) && File.Exists(file.FmuPath))
             {
                 var meta = _session.LoadFmu(file.FmuPath, ExposeParameters);
@@ -1034,6 +1052,7 @@ public partial class MainViewModel : ObservableObject
                 RebuildSignalRows();
                 HasFmu = true;
                 StatusText = meta.ModelName;
+                _projectWithoutModel = null;
             }
 
             RegisterRecent(path);
@@ -1059,7 +1078,7 @@ public partial class MainViewModel : ObservableObject
         var file = new ProjectFile
         {
             Name = name,
-            FmuPath = HasFmu ? _fmuPath : "",
+            FmuPath = _projectWithoutModel?.FmuPath ?? (HasFmu ? _fmuPath : ""),
             Simulation = new SimSettings { StepSize = StepSize, SpeedFactor = SpeedFactor },
             Opc = new OpcSettings
             {
@@ -1069,7 +1088,7 @@ public partial class MainViewModel : ObservableObject
                 ExposeParameters = ExposeParameters
             }
         };
-        file.SetSignals(_session.Signals);
+        file.SetSignals(_projectWithoutModel?.ToSignalMappings() ?? _session.Signals);
         return file;
     }
 
