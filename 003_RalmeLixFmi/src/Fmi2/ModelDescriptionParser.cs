@@ -47,7 +47,7 @@ public static class ModelDescriptionParser
         return new FmuMeta
         {
             ModelName = modelName,
-            FmiVersion = fmiVersion!,
+            FmiVersion = fmiVersion,
             Guid = guid,
             ModelIdentifier = modelIdentifier,
             GenerationTool = generationTool,
