@@ -9,7 +9,7 @@ using ILogger = Serilog.ILogger;
 namespace RalmeLix.Opc;
 
 /// <summary>
-/// Composition of the engine's OPC ports (ARCHITECTURE §7.3). The application layer depends only on
+/// Composition of the engine's OPC ports. The application layer depends only on
 /// <c>IOpcEndpoint</c>; this factory is the single place that knows the concrete server/client types.
 /// </summary>
 public sealed class OpcEndpointFactory : IOpcEndpointFactory

@@ -42,7 +42,7 @@ public sealed class OpcUaBrowser : IOpcBrowser, IAsyncDisposable
             var clientConfig = BuildConfiguration();
             await clientConfig.Validate(ApplicationType.Client).ConfigureAwait(false);
 
-            // Auto-accept any server certificate: this is a browse/pick tool, and the spec only
+            // Auto-accept any server certificate: this is a browse/pick tool, and it only
             // wants the value retrieved, not full certificate governance for this path.
             clientConfig.CertificateValidator.CertificateValidation +=
                 (_, e) =>
@@ -109,7 +109,7 @@ public sealed class OpcUaBrowser : IOpcBrowser, IAsyncDisposable
                 results.Add(MapReference(_session, reference));
             }
 
-            // Alphabetical by browse name (per spec: "populated alphabetically").
+            // Alphabetical by browse name.
             return Task.FromResult<IReadOnlyList<OpcBrowseNode>>(
                 results.OrderBy(n => n.BrowseName, StringComparer.OrdinalIgnoreCase).ToList());
         }

@@ -7,13 +7,12 @@ namespace RalmeLix.Opc.Mapping;
 
 /// <summary>
 /// Converts values and types between the FMU world (<see cref="FmiType"/>) and the OPC UA
-/// namespace, as per the assignment's functional requirement:
-/// "Map FMU data types w.r.t. OPC DA/UA standards".
+/// namespace.
 ///
 /// <para>
 /// FMI defines a small set of scalar types (Real, Integer, Boolean, String). The OPC
 /// UA standard defines a far richer set (see <see cref="OpcDataType"/>).
-/// <b>Candidate value "mapping profiles"</b> used here:
+/// <b>Default mappings</b> used here:
 /// </para>
 /// <list type="bullet">
 ///   <item><description>FMI Real    → OPC UA Double  (the key "Real↔Double" mapping).</description></item>
@@ -60,7 +59,7 @@ public static class OpcTypeConverter
     };
 
     /// <summary>
-    /// Converts an FMU value (produced by <c>VariableReader</c>) into a value suitable for
+    /// Converts an FMU value (as read from the model) into a value suitable for
     /// writing to an OPC UA node whose data type is <paramref name="opcType"/>.
     /// <list type="bullet">
     ///   <item><description>FMI Boolean → Boolean (default) or numeric (Int32: true→1 / false→0).</description></item>
@@ -177,8 +176,7 @@ public static class OpcTypeConverter
     }
 
     // -------------------------------------------------------------------
-    // Overflow detection / clamping (per spec: "Detected overflow conditions
-    // and log WARNING entries if they occur.").
+    // Overflow detection / clamping: an overflow is logged as a WARNING.
     // -------------------------------------------------------------------
 
     private static void WarnClamp(ILogger log, double value, string targetType) =>

@@ -8,8 +8,8 @@ namespace RalmeLix.Opc.Server;
 
 /// <summary>
 /// A <see cref="CustomNodeManager2"/> that materializes the FMU's exposed variables as OPC UA <b>Variable</b>
-/// nodes (ARCHITECTURE §7.6). <c>outputs</c> are read-only; <c>inputs</c> are writable (causality="input").
-/// Node ids are <c>ns=2;i=&lt;valueReference&gt;</c>, giving the stable §7.4 addressing.
+/// nodes. <c>outputs</c> are read-only; <c>inputs</c> are writable (causality="input").
+/// Node ids are <c>ns=2;i=&lt;valueReference&gt;</c>, giving stable addressing.
 /// </summary>
 internal sealed class HvpNodeManager : CustomNodeManager2
 {
@@ -34,7 +34,7 @@ internal sealed class HvpNodeManager : CustomNodeManager2
         }
     }
 
-    /// <summary>Number of OPC variable nodes created (proxy for namespace count, ARCHITECTURE §7.4).</summary>
+    /// <summary>Number of OPC variable nodes created (proxy for namespace count).</summary>
     public int ExposedNodeCount
     {
         get
@@ -113,7 +113,7 @@ internal sealed class HvpNodeManager : CustomNodeManager2
         return node;
     }
 
-    /// <summary>Updates an output node's value + source timestamp (§7.6).</summary>
+    /// <summary>Updates an output node's value + source timestamp.</summary>
     public void UpdateOutput(uint vr, object value)
     {
         BaseDataVariableState? node;

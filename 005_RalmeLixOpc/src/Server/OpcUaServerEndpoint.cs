@@ -11,7 +11,7 @@ using ILogger = Serilog.ILogger;
 namespace RalmeLix.Opc.Server;
 
 /// <summary>
-/// The IEC-61499 OPC UA <b>server</b> endpoint (ARCHITECTURE §7.3–§7.6). The engine, per cycle and only when
+/// The IEC-61499 OPC UA <b>server</b> endpoint. The engine, per cycle and only when
 /// playing: pushes output-FMU outputs to this server and reads input-FMU inputs from it. All node access remains in this OPC layer.
 /// </summary>
 public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
@@ -73,7 +73,7 @@ public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
             var config = BuildConfiguration();
             await config.Validate(ApplicationType.Server).ConfigureAwait(false);
 
-            // Local, no-security endpoint for the POC: a client certificate that is only untrusted is
+            // Local, no-security endpoint: a client certificate that is only untrusted is
             // accepted as the configuration allows; an invalid one (expired, bad signature) is not.
             config.CertificateValidator.CertificateValidation += (_, e) =>
                 e.Accept = config.SecurityConfiguration?.AutoAcceptUntrustedCertificates == true
@@ -86,7 +86,7 @@ public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
                 ApplicationConfiguration = config
             };
 
-            // Creates/loads the (auto-generated, untrusted) instance certificate; tolerated for the POC.
+            // Creates/loads the (auto-generated, untrusted) instance certificate; tolerated here.
             if (!await _application.CheckApplicationInstanceCertificate(true, 0).ConfigureAwait(false))
             {
                 throw new InvalidOperationException("Application instance certificate could not be created/validated.");
