@@ -330,7 +330,7 @@ public sealed class OpcUaBrowser : IOpcBrowser, IAsyncDisposable
     /// </summary>
     private static ApplicationConfiguration BuildConfiguration()
     {
-        var appConfig = new ApplicationConfiguration
+        return new ApplicationConfiguration
         {
             ApplicationName = "Nornemex Virtual Plant Browser",
             ApplicationUri = "urn:nornemex:virtualplant:browser",
@@ -367,7 +367,5 @@ public sealed class OpcUaBrowser : IOpcBrowser, IAsyncDisposable
             ClientConfiguration = new ClientConfiguration { DefaultSessionTimeout = 60_000 },
             TraceConfiguration = new TraceConfiguration()
         };
-
-        return appConfig;
     }
 }

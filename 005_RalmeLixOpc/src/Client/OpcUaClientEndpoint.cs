@@ -399,17 +399,17 @@ namespace RalmeLix.Opc.Client
             var session = _session;
             if (session is null || outputs.Count == 0) return;
 
-            Dictionary<uint, SignalMapping> outputs_;
+            Dictionary<uint, SignalMapping> outputsByVr;
             // A fresh lookup by value reference is built from the current snapshot on every call.
             lock (_signalGate)
-                outputs_ = _outputs.ToDictionary(s => s.ValueReference);
+                outputsByVr = _outputs.ToDictionary(s => s.ValueReference);
 
             var nodesToWrite = new WriteValueCollection();
 
             foreach (var sv in outputs)
             {
                 // Values with no exposed output mapping are dropped without logging.
-                if (!outputs_.TryGetValue(sv.ValueReference, out var mapping)) continue;
+                if (!outputsByVr.TryGetValue(sv.ValueReference, out var mapping)) continue;
                 if (string.IsNullOrWhiteSpace(mapping.RemoteNodeId))
                 {
                     lock (_signalGate)
@@ -537,7 +537,7 @@ namespace RalmeLix.Opc.Client
         {
             try
             {
-                if (!(_subscription is null))
+                if (_subscription is not null)
                 {
                     _subscription.Delete(true);
                     _session?.RemoveSubscription(_subscription);
@@ -548,7 +548,7 @@ namespace RalmeLix.Opc.Client
 
             try
             {
-                if (!(_session is null))
+                if (_session is not null)
                 {
                     // Detaching first stops keep-alive callbacks from changing state once teardown
                     // has begun.
@@ -580,7 +580,7 @@ namespace RalmeLix.Opc.Client
         /// </summary>
         private ApplicationConfiguration BuildConfiguration()
         {
-            var config = new ApplicationConfiguration
+            return new ApplicationConfiguration
             {
                 ApplicationName = "Nornemex Virtual Plant Client",
                 ApplicationUri = "urn:nornemex:virtualplant:client",
@@ -617,7 +617,6 @@ namespace RalmeLix.Opc.Client
                 ClientConfiguration = new ClientConfiguration { DefaultSessionTimeout = 60000 },
                 TraceConfiguration = new TraceConfiguration()
             };
-            return config;
         }
     }
 }

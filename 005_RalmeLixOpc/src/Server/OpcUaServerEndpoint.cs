@@ -215,7 +215,7 @@ public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
 
     private ApplicationConfiguration BuildConfiguration()
     {
-        var config = new ApplicationConfiguration
+        return new ApplicationConfiguration
         {
             ApplicationName = "Nornemex Virtual Plant",
             ApplicationUri = "urn:nornemex:virtualplant:server",
@@ -263,8 +263,6 @@ public sealed class OpcUaServerEndpoint : IOpcEndpoint, IAsyncDisposable
             },
             TraceConfiguration = new TraceConfiguration()
         };
-
-        return config;
     }
 
     /// <summary>
